@@ -76,9 +76,11 @@ namespace CSPNET.Tests
         public void GetUnitInfo()
         {
             X509Certificate2 ca = UnitCert(2);
-            Assert.Equal(ca.Subject, UnitCert(3).Issuer);
+            X509Certificate2 encCert = UnitCert(3);
+            Assert.Equal(ca.Subject, encCert.Issuer);
             X509Certificate2 signCert = UnitCert(4);
             Assert.Equal(ca.Subject, signCert.Issuer);
+            Assert.NotEqual(encCert.Thumbprint, signCert.Thumbprint);
 
             Assert.Equal(0, CSP.CspSignData(SeqNo, "abc", out string sign, out _, out _));
             Assert.True(signCert.GetRSAPublicKey().VerifyData(Encoding.UTF8.GetBytes("abc"), Convert.FromBase64String(sign),
