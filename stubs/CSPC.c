@@ -78,10 +78,10 @@ static unsigned char *b64_decode(const char *text, int *len)
     return data;
 }
 
-static X509 *read_cert(const char *path)
+/* Reads a PEM certificate from f and closes it; NULL when f is NULL or holds none. */
+static X509 *read_cert(FILE *f)
 {
     X509 *cert = NULL;
-    FILE *f = path ? fopen(path, "r") : NULL;
     if (f)
     {
         cert = PEM_read_X509(f, NULL, NULL, NULL);
@@ -90,26 +90,23 @@ static X509 *read_cert(const char *path)
     return cert;
 }
 
-static X509 *card_cert(const char *name)
+/* Reads a PEM private key from f and closes it; NULL when f is NULL or holds none. */
+static EVP_PKEY *read_key(FILE *f)
 {
-    char path[1024];
-    snprintf(path, sizeof path, "%s%s", CARD_DIR, name);
-    return read_cert(path);
-}
-
-static EVP_PKEY *card_key(const char *name)
-{
-    char path[1024];
     EVP_PKEY *key = NULL;
-    FILE *f;
-    snprintf(path, sizeof path, "%s%s", CARD_DIR, name);
-    f = fopen(path, "r");
     if (f)
     {
         key = PEM_read_PrivateKey(f, NULL, NULL, NULL);
         fclose(f);
     }
     return key;
+}
+
+static FILE *card_file(const char *name)
+{
+    char path[1024];
+    snprintf(path, sizeof path, "%s%s", CARD_DIR, name);
+    return fopen(path, "r");
 }
 
 /* SHA-256 with RSA PKCS#1 v1.5 over the bytes of msg, in base64; NULL on failure. */
@@ -159,11 +156,11 @@ int CSPCloseCardNet(const char *SeqNo, char **errStr)
 int CSPInitCardNet(const char *SeqNo, char **errStr)
 {
     CSPCloseCardNet(SeqNo, errStr);
-    ca_cert = card_cert("ca.crt");
-    sign_cert = card_cert("sign.crt");
-    enc_cert = card_cert("enc.crt");
-    sign_key = card_key("sign.key");
-    enc_key = card_key("enc.key");
+    ca_cert = read_cert(card_file("ca.crt"));
+    sign_cert = read_cert(card_file("sign.crt"));
+    enc_cert = read_cert(card_file("enc.crt"));
+    sign_key = read_key(card_file("sign.key"));
+    enc_key = read_key(card_file("enc.key"));
     if (!ca_cert || !sign_cert || !enc_cert || !sign_key || !enc_key)
     {
         CSPCloseCardNet(SeqNo, errStr);
@@ -268,7 +265,7 @@ int CSPClientVerifyNet(const char *SeqNo, const char *ClientRandomNum, const cha
     int ok;
     if (!is_open())
         return fail(errStr, CSP_ERR_NOT_OPEN, "卡片未打开");
-    cert = read_cert(serverCertPathName);
+    cert = read_cert(serverCertPathName ? fopen(serverCertPathName, "r") : NULL);
     if (!cert)
         return fail(errStr, CSP_ERR_CERT, "无法读取服务端证书");
     ok = verify_text(X509_get0_pubkey(cert), ClientRandomNum, ClientRandomNumSign);
