@@ -51,8 +51,7 @@ namespace CSPNET.Example
             Console.WriteLine("  " + icCode);
 
             string sign;
-            int signLen;
-            if (!Report("签名", CSP.CspSignData(SeqNo, text, out sign, out signLen, out errStr), errStr))
+            if (!Report("签名", CSP.CspSignData(SeqNo, text, out sign, out _, out errStr), errStr))
             {
                 return false;
             }
@@ -63,14 +62,12 @@ namespace CSPNET.Example
             }
 
             string cipher;
-            int cipherLen;
-            if (!Report("封装数字信封", CSP.CspSealEnvelope(SeqNo, text, out cipher, out cipherLen, out errStr), errStr))
+            if (!Report("封装数字信封", CSP.CspSealEnvelope(SeqNo, text, out cipher, out _, out errStr), errStr))
             {
                 return false;
             }
             string plain;
-            int plainLen;
-            if (!Report("打开数字信封", CSP.CspOpenEnvelope(SeqNo, cipher, out plain, out plainLen, out errStr), errStr))
+            if (!Report("打开数字信封", CSP.CspOpenEnvelope(SeqNo, cipher, out plain, out _, out errStr), errStr))
             {
                 return false;
             }
