@@ -170,9 +170,7 @@ namespace CSPNET
             }
             // The native return code is passed through unchanged. errStr holds whatever text the
             // library wrote into it.
-            int ret = CSPInitCardNet(SeqNo, ref errStr);
-
-            return ret;
+            return CSPInitCardNet(SeqNo, ref errStr);
         }
 
         /// <summary>
@@ -189,9 +187,7 @@ namespace CSPNET
                 errStr = "输入参数有误";
                 return 54000;
             }
-            int ret = CSPCloseCardNet(SeqNo, ref errStr);
-
-            return ret;
+            return CSPCloseCardNet(SeqNo, ref errStr);
         }
 
         /// <summary>
@@ -218,9 +214,7 @@ namespace CSPNET
                 return 54000;
             }
 
-            int ret = CSPSignDataNet(SeqNo, MsgContent, ref MsgSignData, ref MsgSignDataLen, ref errStr);
-
-            return ret;
+            return CSPSignDataNet(SeqNo, MsgContent, ref MsgSignData, ref MsgSignDataLen, ref errStr);
         }
 
         /// <summary>
@@ -242,9 +236,7 @@ namespace CSPNET
                 return 54000;
             }
 
-            int ret = CSPVerifySignDataNet(SeqNo, MsgContent, MsgSignData, ref errStr);
-
-            return ret;
+            return CSPVerifySignDataNet(SeqNo, MsgContent, MsgSignData, ref errStr);
         }
 
         /// <summary>
@@ -264,9 +256,7 @@ namespace CSPNET
                 return 54000;
             }
 
-            int ret = CSPGetICCodeNet(SeqNo, ref ICCode, ref errStr);
-
-            return ret;
+            return CSPGetICCodeNet(SeqNo, ref ICCode, ref errStr);
         }
 
         /// <summary>
@@ -297,10 +287,8 @@ namespace CSPNET
                 return 54000;
             }
 
-            int ret = CSPCLientSignDataNet(SeqNo, ServerRandomNum, ref ServerRndNumSign,
+            return CSPCLientSignDataNet(SeqNo, ServerRandomNum, ref ServerRndNumSign,
                                                     ref ServerRndNumSignLen, ref ClientRandomNum, ref errStr);
-
-            return ret;
         }
 
         /// <summary>
@@ -325,9 +313,7 @@ namespace CSPNET
             }
 
 
-            int ret = CSPClientVerifyNet(SeqNo, ClientRandomNum, ClientRandomNumSign, serverCertPathName, ref errStr);
-
-            return ret;
+            return CSPClientVerifyNet(SeqNo, ClientRandomNum, ClientRandomNumSign, serverCertPathName, ref errStr);
         }
 
 
@@ -350,9 +336,7 @@ namespace CSPNET
                 return 54000;
             }
 
-            int ret = CSPVerifyPasswordNet(Pwd, SeqNo, ref errStr);
-
-            return ret;
+            return CSPVerifyPasswordNet(Pwd, SeqNo, ref errStr);
         }
 
         /// <summary>
@@ -375,9 +359,7 @@ namespace CSPNET
                 return 54000;
             }
 
-            int ret = CSPGetUnitInfoNet(SeqNo, UnitType, ref UnitInfo, ref errStr);
-
-            return ret;
+            return CSPGetUnitInfoNet(SeqNo, UnitType, ref UnitInfo, ref errStr);
         }
 
         /// <summary>
@@ -399,9 +381,7 @@ namespace CSPNET
                 return 54000;
             }
 
-            int ret = CSPChangePwdNet(SeqNo, szOldPwd, szNewPwd, ref errStr);
-
-            return ret;
+            return CSPChangePwdNet(SeqNo, szOldPwd, szNewPwd, ref errStr);
         }
 
         /// <summary>
@@ -436,9 +416,7 @@ namespace CSPNET
             // million characters or more makes the sum overflow int. Unchecked arithmetic then
             // wraps it to a wrong value, which may be negative.
             nCipherLen = (szPlain.Length * 2 + 200) * 4 / 3;
-            int ret = CSPSealEnvelopeNet(SeqNo, szPlain, ref szCipher, ref nCipherLen, ref errStr);
-
-            return ret;
+            return CSPSealEnvelopeNet(SeqNo, szPlain, ref szCipher, ref nCipherLen, ref errStr);
         }
 
         /// <summary>
@@ -467,9 +445,7 @@ namespace CSPNET
             // ciphertext passes 1000. Whatever value the native call writes back through the ref
             // reaches the caller.
             nPlainLen = szCipher.Length;
-            int ret = CSPOpenEnvelopeNet(SeqNo, szCipher, ref szPlain, ref nPlainLen, ref errStr);
-
-            return ret;
+            return CSPOpenEnvelopeNet(SeqNo, szCipher, ref szPlain, ref nPlainLen, ref errStr);
         }
 
         #endregion
