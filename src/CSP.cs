@@ -31,24 +31,24 @@ namespace CSPNET
         /// 数据签名
         /// </summary>
         /// <param name="SeqNo">业务序列号</param>
-        /// <param name="MsgContentstring">编码的签名的内容</param>
+        /// <param name="MsgContent">编码的签名的内容</param>
         /// <param name="MsgSignData">编码的签名结果</param>
         /// <param name="MsgSignDataLen">编码的签名结果长度</param>
         /// <param name="errStr">出错信息</param>
         /// <returns>成功:0 失败:返回错误编码</returns>
         [DllImport("CSPC.DLL")]
-        public static extern int CSPSignDataNet(string SeqNo, string MsgContentstring, ref string MsgSignData, ref int MsgSignDataLen, ref string errStr);
+        public static extern int CSPSignDataNet(string SeqNo, string MsgContent, ref string MsgSignData, ref int MsgSignDataLen, ref string errStr);
 
         /// <summary>
         /// 验证数据签名
         /// </summary>
         /// <param name="SeqNo">业务序列号</param>
-        /// <param name="MsgContentstring">编码的签名的内容</param>
+        /// <param name="MsgContent">编码的签名的内容</param>
         /// <param name="MsgSignData">编码的签名结果</param>
         /// <param name="errStr">出错信息</param>
         /// <returns>成功:0 失败:返回错误编码</returns>
         [DllImport("CSPC.DLL", CharSet = CharSet.Ansi)]
-        public static extern int CSPVerifySignDataNet(string SeqNo, string MsgContentstring, string MsgSignData, ref string errStr);
+        public static extern int CSPVerifySignDataNet(string SeqNo, string MsgContent, string MsgSignData, ref string errStr);
 
         /// <summary>
         /// 读取介质的唯一ID

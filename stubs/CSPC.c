@@ -188,23 +188,23 @@ int CSPChangePwdNet(const char *SeqNo, const char *szOldPwd, const char *szNewPw
     return CSP_OK;
 }
 
-int CSPSignDataNet(const char *SeqNo, const char *MsgContentstring, char **MsgSignData, int *MsgSignDataLen, char **errStr)
+int CSPSignDataNet(const char *SeqNo, const char *MsgContent, char **MsgSignData, int *MsgSignDataLen, char **errStr)
 {
     char *sig;
     if (!is_open())
         return fail(errStr, CSP_ERR_NOT_OPEN, "卡片未打开");
-    sig = sign_text(MsgContentstring, MsgSignDataLen);
+    sig = sign_text(MsgContent, MsgSignDataLen);
     if (!sig)
         return fail(errStr, CSP_ERR_SIGN, "签名失败");
     put(MsgSignData, sig);
     return CSP_OK;
 }
 
-int CSPVerifySignDataNet(const char *SeqNo, const char *MsgContentstring, const char *MsgSignData, char **errStr)
+int CSPVerifySignDataNet(const char *SeqNo, const char *MsgContent, const char *MsgSignData, char **errStr)
 {
     if (!is_open())
         return fail(errStr, CSP_ERR_NOT_OPEN, "卡片未打开");
-    if (!verify_text(X509_get0_pubkey(sign_cert), MsgContentstring, MsgSignData))
+    if (!verify_text(X509_get0_pubkey(sign_cert), MsgContent, MsgSignData))
         return fail(errStr, CSP_ERR_VERIFY, "签名验证失败");
     return CSP_OK;
 }
